@@ -1,6 +1,7 @@
 // Jobs 1, 2, 17 and 18: the plug-in starts from its mod folder, plays stage music and sets the volume.
 using System.IO;
 using System.Linq;
+using NAudio.Wave;
 using Xunit;
 using static Game;
 
@@ -75,6 +76,17 @@ public class StartTests
 		File.WriteAllText(Path.Combine(dir, "a.wav"), "not a wave file");
 		var output = Play(dir, "scene golemplains; wait 1");
 		Assert.Contains("Could not play", output);
+	}
+
+	[Fact]
+	public void AFileThatFailsWhilePlayingGivesWayToAnother()
+	{
+		var dir = ModFolder(Settings("", "name=\"three.wav\" scenes=\"*\"", "name=\"a.wav\" scenes=\"*\""), ("a.wav", 440));
+		// Three channels open, but can't be read in the stereo frames that the track asks for.
+		using (var writer = new WaveFileWriter(Path.Combine(dir, "three.wav"), new WaveFormat(44100, 16, 3))) writer.WriteSamples(new float[3 * 44100], 0, 3 * 44100);
+		var output = Play(dir, "scene golemplains; wait 1");
+		Assert.Contains("Playback stopped with error", output);
+		Assert.Equal(new[] { "three.wav", "a.wav" }, Played(output));
 	}
 
 	[Fact]
