@@ -145,19 +145,17 @@ namespace BepInEx.Bootstrap
 {
 	public static class Chainloader
 	{
-		public static GameObject ManagerObject { get; private set; }
-
 		// Loads the DLLs of the mod folder and adds every [BepInPlugin] class to the one manager object.
 		public static void Start(string pluginFolder)
 		{
-			ManagerObject = new GameObject("BepInEx_Manager");
-			UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+			var manager = new GameObject("BepInEx_Manager");
+			UnityEngine.Object.DontDestroyOnLoad(manager);
 			var assemblies = Directory.GetFiles(pluginFolder, "*.dll").Select(Assembly.LoadFrom).ToArray();
 			foreach (var type in assemblies.SelectMany(Types).Where(t => t.IsDefined(typeof(BepInPlugin)) && typeof(BaseUnityPlugin).IsAssignableFrom(t)))
 			{
 				var info = type.GetCustomAttribute<BepInPlugin>();
 				Console.WriteLine("[Info   :   BepInEx] Loading [" + info.Name + " " + info.Version + "]");
-				ManagerObject.AddComponent(type);
+				manager.AddComponent(type);
 			}
 		}
 

@@ -30,13 +30,11 @@ namespace RoR2
 	{
 		public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
 
-		public bool activated;
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void OnInteractionBegin(Interactor activator) { }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void OnInteractionBegin(Interactor activator) { activated = true; }
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void RpcClientOnActivated(GameObject activator) { activated = true; }
+		public void RpcClientOnActivated(GameObject activator) { }
 
 		// The charge has reached 100%.
 		public void FinishCharging() { onTeleporterChargedGlobal?.Invoke(this); }
