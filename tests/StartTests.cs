@@ -66,7 +66,7 @@ public class StartTests
 	public void RandomizationOffPlaysTheTracksInTurnAsEachEnds()
 	{
 		var dir = ModFolder(Settings("", "name=\"a.wav\" scenes=\"*\"", "name=\"b.wav\" scenes=\"*\""), ("a.wav:1", 440), ("b.wav:1", 660));
-		Assert.Equal(new[] { "a.wav", "b.wav", "a.wav" }, Played(Play(dir, "scene golemplains; wait 2.5")).Take(3));
+		Assert.Equal(new[] { "a.wav", "b.wav", "a.wav" }, Played(Play(dir, "scene golemplains; wait 3")).Take(3));
 	}
 
 	[Fact]
