@@ -1,5 +1,5 @@
 // The host's part, and the project's start: starts the game, lets the chainloader load a mod folder, then reads
-// commands from standard input, one a line, and makes the game do what each says (see HOST.md and README.md).
+// commands from standard input, one a line, and makes the game do what each says (README.md lists them).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
