@@ -234,7 +234,7 @@ namespace OriginalSoundTrack
 				{
 					if (e != null && e.Exception != null)
 					{
-						// A file that won't open or decode ends here: move on to something else
+						// A file that won't decode while playing ends here: move on to something else
 						// instead of leaving the game silent.
 						Debug.LogError("[MoreOSTsModPlus] Playback stopped with error: " + e.Exception);
 						playbackFailed = true;
@@ -1106,7 +1106,7 @@ namespace OriginalSoundTrack
 			string loopFile = null;
 			if (music != null && !string.IsNullOrEmpty(music.loopFileName) && soundFiles != null)
 			{
-				loopFile = soundFiles.FirstOrDefault(f => f.Name == music.loopFileName)?.FullName;
+				loopFile = new DirectoryInfo(Path.GetDirectoryName(file)).GetFiles().FirstOrDefault(f => f.Name == music.loopFileName && (f.Extension == ".mp3" || f.Extension == ".wav") && f.Length > 0)?.FullName;
 				if (loopFile == null)
 					Debug.LogWarning("[MoreOSTsModPlus] " + music.name + " loops into " + music.loopFileName + ", which isn't in the music folder; using its own loop settings.");
 			}
@@ -1138,7 +1138,7 @@ namespace OriginalSoundTrack
 				double chainLoopFade = ownLoop ? music.loopFade : target != null ? target.loopFade : 0;
 				ChainTrack chain = null;
 				try { chain = new ChainTrack(file, chainFile, music.chainAt, music.chainStart, music.chainFade, chainLoopStart, chainLoopEnd, chainLoopFade); }
-				catch (Exception e) { Debug.LogError("[MoreOSTsModPlus] Could not play " + file + ": " + e.Message); currentSong = null; }
+				catch (Exception e) { Debug.LogError("[MoreOSTsModPlus] Could not play " + file + ": " + e.Message); currentSong = null; playbackFailed = true; }
 				if (chain == null) yield break;
 				try
 				{
@@ -1164,7 +1164,7 @@ namespace OriginalSoundTrack
 			currentChainTarget = null;
 			HybridTrack track = null;
 			try { track = new HybridTrack(file, loopFile, loop, loopStart, loopEnd, loopFade, music?.startAt ?? 0, music?.loopFadeOut ?? 0, music?.loopFadeIn ?? 0, music?.loopTail ?? 0); }
-			catch (Exception e) { Debug.LogError("[MoreOSTsModPlus] Could not play " + file + ": " + e.Message); currentSong = null; }
+			catch (Exception e) { Debug.LogError("[MoreOSTsModPlus] Could not play " + file + ": " + e.Message); currentSong = null; playbackFailed = true; }
 			if (track == null) yield break;
 			try
 			{

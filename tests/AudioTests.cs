@@ -203,12 +203,12 @@ public class AudioTests
 	[Fact]
 	public void SettingsFindLoopPartsByNameOrLoopFileAndChainIntoTheNextFilesLoop()
 	{
-		var dir = Game.ModFolder(Game.Settings("", "name=\"x.wav\" scenes=\"=one\"", "name=\"y.wav\" scenes=\"=two\" loopfile=\"yl.wav\"",
+		var dir = Game.ModFolder(Game.Settings("", "name=\"x.wav\" scenes=\"=one\"", "name=\"y.wav\" scenes=\"=two\" loopfile=\"yl_loop.wav\"",
 			"name=\"a.wav\" scenes=\"=three\" chain=\"b.wav\" chainat=\"1.5\" chainfade=\"0.2\"", "name=\"b.wav\" scenes=\"nowhere\" loopstart=\"1\" loopend=\"2\""),
-			("x.wav", 300), ("x (loop).wav", 400), ("y.wav", 500), ("yl.wav", 600), ("a.wav", 700), ("b.wav", 800));
+			("x.wav", 300), ("x (loop).wav", 400), ("y.wav", 500), ("yl_loop.wav", 600), ("a.wav", 700), ("b.wav", 800));
 		var output = Game.Play(dir, "scene one; wait 2; scene two; wait 2; scene three; wait 2");
 		Assert.Contains("Now Playing: x.wav (+ x (loop).wav) [seamless loop]", output);
-		Assert.Contains("Now Playing: y.wav (+ yl.wav) [seamless loop]", output);
+		Assert.Contains("Now Playing: y.wav (+ yl_loop.wav) [seamless loop]", output);
 		Assert.Contains("Now Playing: a.wav (then b.wav at 1.5s)", output);
 		Assert.Contains("Chain ready: a.wav -> b.wav at 1.500s (into 0.000s, fade 0.200s), loop 1.000s -> 2.000s", output);
 	}

@@ -70,12 +70,13 @@ public class StartTests
 	}
 
 	[Fact]
-	public void AFileThatWontOpenIsLogged()
+	public void AFileThatWontOpenIsLoggedAndGivesWayToAnother()
 	{
-		var dir = ModFolder(Settings("", "name=\"a.wav\" scenes=\"*\""));
+		var dir = ModFolder(Settings("", "name=\"a.wav\" scenes=\"*\"", "name=\"b.wav\" scenes=\"*\""), ("b.wav", 660));
 		File.WriteAllText(Path.Combine(dir, "a.wav"), "not a wave file");
 		var output = Play(dir, "scene golemplains; wait 1");
 		Assert.Contains("Could not play", output);
+		Assert.Equal(new[] { "b.wav" }, Played(output));
 	}
 
 	[Fact]
