@@ -1,4 +1,5 @@
 // Jobs 3 to 16: each game event, raised from the example as the game would, changes the music.
+// A change takes the 1.5 s fade-out; one that the plug-in polls for can take a poll's interval more, so those steps wait 3 s.
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -56,7 +57,7 @@ public class EventTests
 		var tracks = new[] { "name=\"st.wav\" scenes=\"*\"", "name=\"hal.wav\" scenes=\"*\" halcyon=\"true\"" };
 		// Neither a player nor a Halcyonite without the buff starts the fight.
 		Assert.Equal(new[] { "st.wav", "hal.wav", "st.wav" }, Run("", tracks,
-			"scene blackbeach; wait 2; shrine; body spawn HalcyonitePlayer aurelionite player; body spawn HalcyoniteWithoutBuff; wait 1; body spawn HalcyoniteBody aurelionite; wait 2; body kill HalcyoniteBody; wait 2"));
+			"scene blackbeach; wait 2; shrine; body spawn HalcyonitePlayer aurelionite player; body spawn HalcyoniteWithoutBuff; wait 1; body spawn HalcyoniteBody aurelionite; wait 3; body kill HalcyoniteBody; wait 3"));
 	}
 
 	[Fact]
@@ -92,7 +93,7 @@ public class EventTests
 	{
 		var tracks = new[] { "name=\"st.wav\" scenes=\"*\" simulacrum=\"true\"", "name=\"load.wav\" scenes=\"=loadingbasic\"" };
 		// In the Simulacrum the loading screen still plays its own tracks; once loaded, the Simulacrum's return.
-		var output = Play(ModFolder(Settings("", tracks), ("st.wav:20", 440), ("load.wav:20", 550)), "simulacrum start; loading show; scene loadingbasic; wait 2; loading done; wait 2");
+		var output = Play(ModFolder(Settings("", tracks), ("st.wav:20", 440), ("load.wav:20", 550)), "simulacrum start; loading show; scene loadingbasic; wait 2; loading done; wait 3");
 		Assert.Equal(new[] { "load.wav", "st.wav" }, Played(output));
 		Assert.Contains("LOADING SCREEN DONE", output);
 	}
@@ -109,7 +110,7 @@ public class EventTests
 	{
 		var tracks = new[] { "name=\"st.wav\" scenes=\"*\"", "name=\"boss.wav\" scenes=\"*\" boss=\"true\"", "name=\"v2.wav\" scenes=\"voidraid\" phase=\"2\"", "name=\"v3.wav\" scenes=\"voidraid\" phase=\"3\"" };
 		Assert.Equal(new[] { "st.wav", "boss.wav", "v2.wav", "v3.wav" }, Run("", tracks,
-			"scene voidraid; fathomless 1; wait 2; fathomless 0; state FathomlessVoidling.EntityStates.BetterSpawnState; wait 2; fathomless 1; wait 2; fathomless 2; wait 2"));
+			"scene voidraid; fathomless 1; wait 2; fathomless 0; state FathomlessVoidling.EntityStates.BetterSpawnState; wait 2; fathomless 1; wait 3; fathomless 2; wait 3"));
 	}
 
 	[Fact]
