@@ -285,13 +285,11 @@ namespace OriginalSoundTrack
 				if (soundFiles != null) foreach (var file in soundFiles) if (string.Equals(file.Name, name, StringComparison.OrdinalIgnoreCase)) { music.fullName = file.FullName; break; }
 				if (music.fullName == null) { Logger.LogWarning("[" + track.Definition.Section + "] AurelioniteTrack \"" + name + "\" wasn't found in the music folder."); return null; }
 				musics.Add(music);
-				Logger.LogInfo(label + " will play " + fileInfo_Name(music.fullName) + ".");
+				Logger.LogInfo(label + " will play " + Path.GetFileName(music.fullName) + ".");
 				return music;
 			}
 			catch (Exception e) { Logger.LogWarning("AurelioniteTrack: " + e.Message); return null; }
 		}
-
-		static string fileInfo_Name(string fullName) { return Path.GetFileName(fullName); }
 
 		// Aurelionite arrives: in the Gilded Coast or in False Son's phase 3.
 		void OnBodyStartAurelionite(CharacterBody body)
