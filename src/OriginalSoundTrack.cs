@@ -817,7 +817,7 @@ namespace OriginalSoundTrack
 		// ---------- the loading screen ----------
 
 		static bool loadingCompleteCalled = false;
-		static bool ReadStaticBool(PropertyInfo prop) { if (prop == null) return false; var v = prop.GetValue(null, null); return v is bool && (bool)v; }
+		static bool ReadStaticBool(PropertyInfo prop) { if (prop == null) return false; return prop.GetValue(null, null) is bool v && v; }
 
 		bool IsLoadingScreenUp()
 		{
@@ -1392,7 +1392,7 @@ namespace OriginalSoundTrack
 			{
 				// cap = 4410 frames: at most 0.1 s is cut from each end. The back scan stops at
 				// the front cut, so the two never overlap.
-				long frames = a.Length / 2, cap = (long)Rate / 10; // at most 0.1s from each end
+				long frames = a.Length / 2, cap = Rate / 10; // at most 0.1s from each end
 				const float silent = 0.0006f; // about -64 dBFS
 				long f = 0;
 				while (f < frames && f < cap && Math.Abs(a[f * 2]) < silent && Math.Abs(a[f * 2 + 1]) < silent) f++;
@@ -1458,7 +1458,7 @@ namespace OriginalSoundTrack
 					// switchFrame, enterAt and loopReturn after seeing ready as true.
 					ready = true;
 					Debug.Log("[MoreOSTsModPlus] Loop ready for " + Path.GetFileName(file) + (mode == 3 ? " + " + Path.GetFileName(loopFile) : "") +
-						string.Format(": loop length {0:0.000}s", ((loopReturn >= 0 ? bodyEnd - loopReturn : bodyEnd - bodyStart)) / (float)Rate));
+						string.Format(": loop length {0:0.000}s", (loopReturn >= 0 ? bodyEnd - loopReturn : bodyEnd - bodyStart) / (float)Rate));
 				}
 				catch (Exception e) { Debug.LogWarning("[MoreOSTsModPlus] Loop preparation failed for " + file + ": " + e.Message); }
 			}
@@ -1477,7 +1477,7 @@ namespace OriginalSoundTrack
 				Array.Copy(a, s * 2, body, 0, (e - n - s) * 2);
 				for (long k = 0; k < n; k++)
 				{
-					var w = ((k + .5f) / n); for (int c = 0; c < 2; c++)
+					var w = (k + .5f) / n; for (int c = 0; c < 2; c++)
 						body[(e - n - s + k) * 2 + c] = a[(e - n + k) * 2 + c] * (1 - w) + a[(s + k) * 2 + c] * w;
 				}
 				this.body = body;
