@@ -1118,8 +1118,7 @@ namespace OriginalSoundTrack
 			string chainFile = null;
 			if (music != null && !string.IsNullOrEmpty(music.chain) && soundFiles != null)
 			{
-				var chainInfo = soundFiles.FirstOrDefault(f => f.Name == music.chain);
-				chainFile = chainInfo != null ? chainInfo.FullName : null;
+				chainFile = soundFiles.FirstOrDefault(f => f.Name == music.chain)?.FullName;
 				if (chainFile == null)
 					Debug.LogWarning("[MoreOSTsModPlus] " + music.name + " chains into " + music.chain + ", which isn't in the music folder; playing it on its own.");
 			}
@@ -1410,11 +1409,9 @@ namespace OriginalSoundTrack
 						// Two-part: the main file plays in full, then the separate loop part loops
 						// with its own padding trimmed off.
 						var main = GaplessTrack.DecodeFile(file);
-						long skipF, skipB;
-						TrimCounts(main, out skipF, out skipB);
+						TrimCounts(main, out _, out long skipB);
 						var loopSrc = GaplessTrack.DecodeFile(loopFile);
-						long f1, f2;
-						TrimCounts(loopSrc, out f1, out f2);
+						TrimCounts(loopSrc, out long f1, out long f2);
 						body = loopSrc;
 						bodyStart = f1;
 						bodyEnd = loopSrc.Length / 2 - f2;
