@@ -1805,9 +1805,7 @@ namespace OriginalSoundTrack
 				(intro != null ? intro.Length : 0) / (float)(Rate * 2), (body != null ? body.Length : 0) / (float)(Rate * 2), Peak);
 			public WaveFormat WaveFormat => format;
 
-			public static float[] DecodeFile(string path) { return Decode(path); }
-
-			static float[] Decode(string path)
+			public static float[] DecodeFile(string path)
 			{
 				using (var reader = new AudioFileReader(path))
 				{
@@ -1882,13 +1880,13 @@ namespace OriginalSoundTrack
 				var t = new GaplessTrack();
 				if (loopFile != null)
 				{
-					t.intro = Trim(Decode(main), true, true);
-					t.body = Trim(Decode(loopFile), true, true);
+					t.intro = Trim(DecodeFile(main), true, true);
+					t.body = Trim(DecodeFile(loopFile), true, true);
 					t.Loops = true;
 				}
 				else
 				{
-					var all = Trim(Decode(main), true, true);
+					var all = Trim(DecodeFile(main), true, true);
 					int frames = all.Length / 2;
 					if (loopStart >= 0 || loopEnd > 0)
 					{
