@@ -1730,10 +1730,10 @@ namespace OriginalSoundTrack
 					loopEnd = leF;
 					b = bb;
 					ready = true;
-					UnityEngine.Debug.Log(string.Format("[MoreOSTsModPlus] Chain ready: {0} -> {1} at {2:0.000}s (into {3:0.000}s, fade {4:0.000}s), loop {5:0.000}s -> {6:0.000}s (fade {7:0.000}s)",
+					Debug.Log(string.Format("[MoreOSTsModPlus] Chain ready: {0} -> {1} at {2:0.000}s (into {3:0.000}s, fade {4:0.000}s), loop {5:0.000}s -> {6:0.000}s (fade {7:0.000}s)",
 						Path.GetFileName(fileA), Path.GetFileName(fileB), atF / (float)Rate, bStartF / (float)Rate, fadeF / (float)Rate, lsF / (float)Rate, leF / (float)Rate, lfF / (float)Rate));
 				}
-				catch (Exception e) { UnityEngine.Debug.LogWarning("[MoreOSTsModPlus] Chain preparation failed for " + fileA + ": " + e.Message); }
+				catch (Exception e) { Debug.LogWarning("[MoreOSTsModPlus] Chain preparation failed for " + fileA + ": " + e.Message); }
 			}
 
 			int Copy(float[] src, long srcEnd, float[] buffer, int offset, int count)
