@@ -331,7 +331,7 @@ namespace OriginalSoundTrack
 			{
 				if (currentPhase != GoldshoresAurelionitePhase || !IsAurelionite(body) || !SceneIs("goldshores")) return;
 				// Only a body that died ends the fight; one removed while still alive does not.
-				if (body.healthComponent && body.healthComponent.alive) return; // not defeated - she left some other way; keep going
+				if (body.healthComponent && body.healthComponent.alive) return;
 				SetAfterBoss("GILDED COAST AURELIONITE DEFEATED");
 			}
 			catch (Exception e) { Debug.LogWarning(e); }
@@ -585,7 +585,6 @@ namespace OriginalSoundTrack
 			if (!SceneIs("voidraid") || VoidlingReworkActive()) return; // the rework drives the phases then
 			// Only the last phase's death ends the fight.
 			var name = BodyName(s);
-			// Only a body not named Phase1 or Phase2 ends the fight.
 			if (name.Contains("Joint") || name.Contains("Phase1") || name.Contains("Phase2")) return;
 			SetAfterBoss("VOIDLING DONE (" + name + ")");
 		}
@@ -1391,7 +1390,7 @@ namespace OriginalSoundTrack
 			{
 				// cap = 4410 frames: at most 0.1 s is cut from each end. The back scan stops at
 				// the front cut, so the two never overlap.
-				long frames = a.Length / 2, cap = Rate / 10; // at most 0.1s from each end
+				long frames = a.Length / 2, cap = Rate / 10;
 				const float silent = 0.0006f; // about -64 dBFS
 				long f = 0;
 				while (f < frames && f < cap && Math.Abs(a[f * 2]) < silent && Math.Abs(a[f * 2 + 1]) < silent) f++;
@@ -1595,7 +1594,7 @@ namespace OriginalSoundTrack
 				int guard = 0;
 				// Gives up after 64 passes and returns fewer samples rather than spinning on a
 				// zero-length range.
-				while (read < count && guard++ < 64) // never spin forever
+				while (read < count && guard++ < 64)
 				{
 					if (streaming)
 					{
@@ -1624,7 +1623,7 @@ namespace OriginalSoundTrack
 							// While the background decode is still running, a looping track
 							// replays the file from the top so there is no gap. A two-part track
 							// has nothing else to play yet, and ends here.
-							if (mode != 3) { Open(); continue; } // the loop isn't ready yet: play the file again from the start
+							if (mode != 3) { Open(); continue; }
 							Finished = true; break;
 						}
 					}
@@ -1832,7 +1831,7 @@ namespace OriginalSoundTrack
 						frames += read;
 					} while (read >= Rate * Channels);
 					// The count is in samples; rounding down to even keeps whole stereo frames.
-					frames &= ~1; // whole frames only
+					frames &= ~1;
 					var all = new float[frames];
 					int c = 0;
 					foreach (var chunk in chunks)
